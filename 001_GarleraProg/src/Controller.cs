@@ -223,6 +223,7 @@ namespace GarleraProg
 			{
 				firmwareImage[i] = 0xff;
 			}
+			maxAddress = 0; //nowy plik - adres liczony od początku
 
 			try
 			{
@@ -316,6 +317,7 @@ namespace GarleraProg
 			{
 				firmwareImage[i] = 0xff;
 			}
+			maxAddress = 0; //nowy plik - adres liczony od początku
 
 			try
 			{
