@@ -166,7 +166,7 @@ namespace GarleraProg
             System.Security.Cryptography.Rijndael algorytm = System.Security.Cryptography.Rijndael.Create();
             algorytm.Key = pdb.GetBytes(32);
             algorytm.IV = pdb.GetBytes(16);
-            System.Security.Cryptography.CryptoStream szyfr = new System.Security.Cryptography.CryptoStream(wynik, algorytm.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Write);
+            System.Security.Cryptography.CryptoStream szyfr = new System.Security.Cryptography.CryptoStream(wynik, algorytm.CreateDecryptor(), System.Security.Cryptography.CryptoStreamMode.Write, true);
             int rozmiarBufora = 4096;
             byte[] bufor = new byte[rozmiarBufora];
             int odczytane;
@@ -178,6 +178,7 @@ namespace GarleraProg
 
             szyfr.Close();
             wejscie.Close();
+            wynik.Position = 0;
             return wynik;
         }
     }
