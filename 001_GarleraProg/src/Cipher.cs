@@ -59,8 +59,8 @@ namespace GarleraProg
         public static void EncryptFile(string plikWejsciowy, string plikWyjsciowy, string haslo)
         {
             //Deklaracja strumieni
-            System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+            using System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
             System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
@@ -134,8 +134,8 @@ namespace GarleraProg
         public static void DecryptFile(string plikWejsciowy, string plikWyjsciowy, string haslo)
         {
             //Deklaracja strumieni
-            System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
-            System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
+            using System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
             System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
@@ -160,7 +160,7 @@ namespace GarleraProg
 
         public static MemoryStream DecryptFileToStream(string plikWejsciowy, string haslo)
         {
-            System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
+            using System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             MemoryStream wynik = new MemoryStream();
             System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
             System.Security.Cryptography.Rijndael algorytm = System.Security.Cryptography.Rijndael.Create();

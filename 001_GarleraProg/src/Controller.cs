@@ -166,7 +166,7 @@ namespace GarleraProg
 			worker.IsBackground = true;
 			worker.Name = "komunikacja";
 			worker.Start();//watek startuje jako watek w tle z nazwa komunikacja
-			commands = new Queue();//kolejka do wiadomosci USB
+			commands = Queue.Synchronized(new Queue());//kolejka do wiadomosci USB, dostępna z dwóch wątków
 			timeoutTimer = new PeriodicTimer(new TimerCallback(TimeoutCallback));
 			firmwareImage = new byte[131072];//bufor na wczytany hex=128KB
 			maxAddress = 0;
@@ -231,8 +231,8 @@ namespace GarleraProg
 				while ((line = reader.ReadLine()) != null)
 				{
 					lineCount++;
-					colonIndex = line.IndexOf(':', colonIndex);//indeks pod którym znajduje się znak :
-					hexText = line.Substring(colonIndex + 1, line.Length - 1); //wycinanie linii hex
+					colonIndex = line.IndexOf(':');//indeks pod którym znajduje się znak :
+					hexText = line.Substring(colonIndex + 1); //wycinanie linii hex
 					string hex = hexText;
 					int byteCount = 0;
 
@@ -325,8 +325,8 @@ namespace GarleraProg
 				while ((line = reader.ReadLine()) != null)
 				{
 					lineCount++;
-					colonIndex = line.IndexOf(':', colonIndex);//indeks pod którym znajduje się znak :
-					hexText = line.Substring(colonIndex + 1, line.Length - 1); //wycinanie linii hex
+					colonIndex = line.IndexOf(':');//indeks pod którym znajduje się znak :
+					hexText = line.Substring(colonIndex + 1); //wycinanie linii hex
 					string hex = hexText;
 					int byteCount = 0;
 
@@ -392,6 +392,7 @@ namespace GarleraProg
 		/// </summary>
 		/// <param name="sender">FT232BM - źródło zdarzenia.</param>
 		/// <param name="e">Bajty odebrane z urządzenia.</param>
+		[MethodImpl(MethodImplOptions.Synchronized)]
 		private void readUSB(object sender, FT232BM.Argument e)
 		{
 			if (e.dane.Length > 0)
@@ -576,7 +577,7 @@ namespace GarleraProg
 						}
 					}
 
-					received = null;
+					lock (this) { if (!dataReady) received = null; } //dane odebrane w trakcie przebiegu czekają na następny
 
 					//timeouty
 					if (timeoutTimer.isPaused && stan != State.Idle)

@@ -308,7 +308,9 @@ namespace FT232
                 // FT_LIST_BY_INDEX expects; the 64-byte buffer receives the serial number string
                 // for that index.
                 FTstatus = FT_ListDevices((IntPtr)(long)i, Opis_urzadzenia, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
-                ConfigDevice.serials_tab[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Opis_urzadzenia);
+                // On a failed call the buffer holds nothing valid, so that serial stays null.
+                if (FTstatus == DRIVERs_ERROR_CODE.FT_OK)
+                    ConfigDevice.serials_tab[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Opis_urzadzenia);
 
             }
             System.Runtime.InteropServices.Marshal.FreeHGlobal(Opis_urzadzenia);
@@ -335,8 +337,10 @@ namespace FT232
         /// </summary>
         private void WATEK()
         {
-            // The event is auto-reset and starts unsignalled, so each signal releases one wait.
-            oczekuj = CreateEvent(System.IntPtr.Zero, false, false, "");
+            // The event is auto-reset and created once, on the first start, and kept for later
+            // starts; a signal left by an earlier stop_device only wakes the first wait early.
+            if (oczekuj == IntPtr.Zero)
+                oczekuj = CreateEvent(System.IntPtr.Zero, false, false, "");
             while (!wyjscie)
             {
                 // Notification is re-armed with the same event handle on every pass, before each
@@ -392,6 +396,10 @@ namespace FT232
             // oczekuj is only created once WATEK has run; calling this before the thread starts
             // passes a handle that is not yet set.
             SetEvent(oczekuj);
+            // Waits for the reader thread to leave, so a start_device that follows cannot clear
+            // the flag before that thread has seen it.
+            if (Watek != null && Watek != Thread.CurrentThread)
+                Watek.Join();
         }
 
     #endregion
