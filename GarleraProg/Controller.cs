@@ -188,7 +188,7 @@ namespace GarleraProg
 		/// </summary>
 		/// <param name="bufor">linia do sprawdzenia</param>
 		/// <returns>Wynik sprawdzenia => [true] jeżeli suma zgodna | [false] jeżeli suma niezgodna.</returns>
-		private Boolean CheckChesum(byte[] bufor)
+		private Boolean CheckChecksum(byte[] bufor)
 		{
 			byte suma = 0;
 
@@ -233,13 +233,12 @@ namespace GarleraProg
 					lineCount++;
 					colonIndex = line.IndexOf(':');//indeks pod którym znajduje się znak :
 					hexText = line.Substring(colonIndex + 1); //wycinanie linii hex
-					string hex = hexText;
 					int byteCount = 0;
 
-					bytes = HexCodec.HexToBytes(hex, out byteCount); //wycięcie ze stringa znaków i przerobienie na bajty
+					bytes = HexCodec.HexToBytes(hexText, out byteCount); //wycięcie ze stringa znaków i przerobienie na bajty
 
 					if (bytes.Length <= 0) break; //bład - koniec pliku
-					if (!CheckChesum(bytes))
+					if (!CheckChecksum(bytes))
 					{
 						maxAddress = 0;
 						throw new Exception("Błąd sumy kontrolnej we wczytywanym pliku");
@@ -327,13 +326,12 @@ namespace GarleraProg
 					lineCount++;
 					colonIndex = line.IndexOf(':');//indeks pod którym znajduje się znak :
 					hexText = line.Substring(colonIndex + 1); //wycinanie linii hex
-					string hex = hexText;
 					int byteCount = 0;
 
-					bytes = HexCodec.HexToBytes(hex, out byteCount); //wycięcie ze stringa znaków i przerobienie na bajty
+					bytes = HexCodec.HexToBytes(hexText, out byteCount); //wycięcie ze stringa znaków i przerobienie na bajty
 
 					if (bytes.Length <= 0) break; //bład - koniec pliku
-					if (!CheckChesum(bytes))
+					if (!CheckChecksum(bytes))
 					{
 						maxAddress = 0;
 						throw new Exception("Błąd sumy kontrolnej we wczytywanym pliku");
@@ -436,7 +434,7 @@ namespace GarleraProg
 			int i = 0; //iterator
 			int crc = 0; //suma kontrolna obrazu
 			UInt32 address = 0;//adres
-			StatusEventArgs dec = null;
+			StatusEventArgs komunikat = null;
 
 			while (!koniec)
 			{
@@ -467,9 +465,9 @@ namespace GarleraProg
 										timeoutTimer.Stop(); //zatrzymanie timeout'a
 										timeout = 0x00; //zerowanie timeout'a
 										ASCIIEncoding ascii = new ASCIIEncoding();//kodowanie ASCII do stringa z bajtów
-										dec = new StatusEventArgs();
-										dec.Message = ascii.GetString(odpowiedzAplikacji.Payload);
-										statusHandlers.Invoke(this, dec);
+										komunikat = new StatusEventArgs();
+										komunikat.Message = ascii.GetString(odpowiedzAplikacji.Payload);
+										statusHandlers.Invoke(this, komunikat);
 										stan = State.Idle; //RESET maszyny stanowej
 										break;
 
@@ -477,9 +475,9 @@ namespace GarleraProg
 										timeoutTimer.Stop(); //zatrzymanie timeout'a
 										timeout = 0x00; //zerowanie timeout'a
 										stan = State.Idle; //RESET maszyny stanowej
-										dec = new StatusEventArgs();
-										dec.Message = "Uruchomiono Bootloader";
-										statusHandlers.Invoke(this, dec);
+										komunikat = new StatusEventArgs();
+										komunikat.Message = "Uruchomiono Bootloader";
+										statusHandlers.Invoke(this, komunikat);
 										break;
 								}
 							}
@@ -493,9 +491,9 @@ namespace GarleraProg
 									timeout = 0x00; //zerowanie timeout'a
 									stan = State.Idle; //RESET maszyny stanowej
 									ASCIIEncoding ascii = new ASCIIEncoding();//kodowanie ASCII do stringa z bajtów
-									dec = new StatusEventArgs();
-									dec.Message = ascii.GetString(odpowiedz.Payload);
-									statusHandlers.Invoke(this, dec);
+									komunikat = new StatusEventArgs();
+									komunikat.Message = ascii.GetString(odpowiedz.Payload);
+									statusHandlers.Invoke(this, komunikat);
 									break;
 								case BootPacket.PacketCode.Ready:
 									timeoutTimer.Stop(); //zatrzymanie timeout'a
@@ -511,7 +509,7 @@ namespace GarleraProg
 									}
 									address += 256; //wysyłanie pierwszego bloku hex'a
 									pakiet = new BootPacket();
-									device.write(pakiet.Build((byte)0, BootPacket.PacketCode.WriteBlock, bufor));
+									device.write(pakiet.Build(0, BootPacket.PacketCode.WriteBlock, bufor));
 									pakiet = null;
 									timeoutTimer.Start(1750); //uruchomienie timeout'a
 									break;
@@ -532,18 +530,18 @@ namespace GarleraProg
 											address += 256;
 											maxAddress = 122624;
 											pakiet = new BootPacket();
-											device.write(pakiet.Build((byte)0, BootPacket.PacketCode.WriteBlock, bufor));
+											device.write(pakiet.Build(0, BootPacket.PacketCode.WriteBlock, bufor));
 											pakiet = null;
 											timeoutTimer.Start(1750); //uruchomienie timeout'a
 										}
 										else
 										{
-											dec = new StatusEventArgs();
-											dec.Message = "Ladowanie zakonczone";
-											statusHandlers.Invoke(this, dec);
+											komunikat = new StatusEventArgs();
+											komunikat.Message = "Ladowanie zakonczone";
+											statusHandlers.Invoke(this, komunikat);
 											stan = State.Finishing;
 											pakiet = new BootPacket();
-											device.write(pakiet.Build((byte)0, BootPacket.PacketCode.Finish, null));
+											device.write(pakiet.Build(0, BootPacket.PacketCode.Finish, null));
 											pakiet = null;
 											timeoutTimer.Start(100); //uruchomienie timeout'a
 										}
@@ -558,7 +556,7 @@ namespace GarleraProg
 										}
 										address += 256;
 										pakiet = new BootPacket();
-										device.write(pakiet.Build((byte)0, BootPacket.PacketCode.WriteBlock, bufor));
+										device.write(pakiet.Build(0, BootPacket.PacketCode.WriteBlock, bufor));
 										pakiet = null;
 										timeoutTimer.Start(1750); //uruchomienie timeout'a
 									}
@@ -566,9 +564,9 @@ namespace GarleraProg
 								case BootPacket.PacketCode.AppStarted:
 									timeoutTimer.Stop();
 									timeout = 0;
-									dec = new StatusEventArgs();
-									dec.Message = "Uruchomiono Aplikacje";
-									statusHandlers.Invoke(this, dec);
+									komunikat = new StatusEventArgs();
+									komunikat.Message = "Uruchomiono Aplikacje";
+									statusHandlers.Invoke(this, komunikat);
 									stan = State.Idle;
 									break;
 								default:
@@ -589,9 +587,9 @@ namespace GarleraProg
 							timeout = 0;
 							stan = State.Idle;
 							commands.Clear();
-							dec = new StatusEventArgs();
-							dec.Message = "Timeout";
-							errorHandlers.Invoke(this, dec);
+							komunikat = new StatusEventArgs();
+							komunikat.Message = "Timeout";
+							errorHandlers.Invoke(this, komunikat);
 						}
 						else
 						{
@@ -601,7 +599,7 @@ namespace GarleraProg
 								case State.SendingStart:
 
 									pakiet = new BootPacket();
-									device.write(pakiet.Build((byte)0, BootPacket.PacketCode.StartBootloader, bufor));
+									device.write(pakiet.Build(0, BootPacket.PacketCode.StartBootloader, bufor));
 									pakiet = null;
 									timeoutTimer.Start(150);
 									break;
@@ -609,7 +607,7 @@ namespace GarleraProg
 								case State.CheckingCrc:
 
 									pakiet = new BootPacket();
-									device.write(pakiet.Build((byte)0, BootPacket.PacketCode.CheckCrc, null));
+									device.write(pakiet.Build(0, BootPacket.PacketCode.CheckCrc, null));
 									pakiet = null;
 									timeoutTimer.Start(4000);
 									break;
@@ -617,7 +615,7 @@ namespace GarleraProg
 								case State.SendingBlock:
 
 									pakiet = new BootPacket();
-									device.write(pakiet.Build((byte)0, BootPacket.PacketCode.WriteBlock, bufor));
+									device.write(pakiet.Build(0, BootPacket.PacketCode.WriteBlock, bufor));
 									pakiet = null;
 									timeoutTimer.Start(1750);
 									break;
@@ -625,7 +623,7 @@ namespace GarleraProg
 								case State.Finishing:
 
 									pakiet = new BootPacket();
-									device.write(pakiet.Build((byte)0, BootPacket.PacketCode.Finish, null));
+									device.write(pakiet.Build(0, BootPacket.PacketCode.Finish, null));
 									pakiet = null;
 									timeoutTimer.Start(100);
 									break;
@@ -633,7 +631,7 @@ namespace GarleraProg
 								case State.RunningApp:
 
 									pakietAplikacji = new AppPacket();
-									device.write(pakietAplikacji.Build((byte)0, AppPacket.AppPacketCode.Restart, null));
+									device.write(pakietAplikacji.Build(0, AppPacket.AppPacketCode.Restart, null));
 									pakietAplikacji = null;
 									timeoutTimer.Start(100);
 									break;
@@ -651,7 +649,7 @@ namespace GarleraProg
 							device.Open(0);
 							device.start_device();
 							pakiet = new BootPacket();
-							device.write(pakiet.Build((byte)0, BootPacket.PacketCode.StartBootloader, null)); //zapis danych w formie bajtów
+							device.write(pakiet.Build(0, BootPacket.PacketCode.StartBootloader, null)); //zapis danych w formie bajtów
 							pakiet = null;
 							timeoutTimer.Start(100); //restart timeout'a
 							break;
@@ -661,9 +659,9 @@ namespace GarleraProg
 							polecenie = BootCommand.NoCommand;
 							if (maxAddress >= 122878)
 							{
-								dec = new StatusEventArgs();
-								dec.Message = "Hex jest zbyt duży, aby zabezpieczyć go CRC !";
-								errorHandlers.Invoke(this, dec);
+								komunikat = new StatusEventArgs();
+								komunikat.Message = "Hex jest zbyt duży, aby zabezpieczyć go CRC !";
+								errorHandlers.Invoke(this, komunikat);
 							}
 							else
 							{
@@ -674,7 +672,7 @@ namespace GarleraProg
 								crc = BootPacket.CalculateCrc(firmwareImage, 0, 122878);
 								firmwareImage[122878] = (byte)(crc / 256);
 								firmwareImage[122879] = (byte)(crc % 256);
-								device.write(pakiet.Build((byte)0, BootPacket.PacketCode.CheckCrc, null));
+								device.write(pakiet.Build(0, BootPacket.PacketCode.CheckCrc, null));
 								pakiet = null;
 								timeoutTimer.Start(4000); //restart timeout'a
 							}
@@ -692,7 +690,7 @@ namespace GarleraProg
 							device.Open(0);
 							device.start_device();
 							pakiet = new BootPacket();
-							device.write(pakiet.Build((byte)0, BootPacket.PacketCode.Finish, null));
+							device.write(pakiet.Build(0, BootPacket.PacketCode.Finish, null));
 							pakiet = null;
 							timeoutTimer.Start(100); //restart timeout'a
 							break;
@@ -704,7 +702,7 @@ namespace GarleraProg
 							device.Open(0);
 							device.start_device();
 							pakietAplikacji = new AppPacket();
-							device.write(pakietAplikacji.Build((byte)0, AppPacket.AppPacketCode.Restart, null));
+							device.write(pakietAplikacji.Build(0, AppPacket.AppPacketCode.Restart, null));
 							pakietAplikacji = null;
 							timeoutTimer.Start(100); //restart timeout'a
 
@@ -718,9 +716,9 @@ namespace GarleraProg
 					stan = State.Idle;
 					if (e.Message == "FT_IO_ERROR" || e.Message == "FT_INVALID_HANDLE" || e.Message == "FT_DEVICE_NOT_FOUND")
 					{
-						dec = new StatusEventArgs();
-						dec.Message = e.Message;
-						errorHandlers.Invoke(this, dec);
+						komunikat = new StatusEventArgs();
+						komunikat.Message = e.Message;
+						errorHandlers.Invoke(this, komunikat);
 					}
 				}
 			}
