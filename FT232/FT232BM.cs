@@ -307,7 +307,7 @@ namespace FT232
                 // The index is passed through the pointer-sized first argument, as
                 // FT_LIST_BY_INDEX expects; the 64-byte buffer receives the serial number string
                 // for that index.
-                FTstatus = FT_ListDevices((IntPtr)(long)i, Opis_urzadzenia, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
+                FTstatus = FT_ListDevices((IntPtr)i, Opis_urzadzenia, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
                 // On a failed call the buffer holds nothing valid, so that serial stays null.
                 if (FTstatus == DRIVERs_ERROR_CODE.FT_OK)
                     ConfigDevice.serials_tab[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Opis_urzadzenia);

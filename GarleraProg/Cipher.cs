@@ -5,8 +5,8 @@ namespace GarleraProg
 {
     public class Cipher
     {
-        private static readonly byte[] SaltPlaceholder = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
-                                                                      0x00, 0x00, 0x00, 0x00, 0x00 };
+        private static readonly byte[] Salt = new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00, 0x00,
+                                                           0x00, 0x00, 0x00, 0x00, 0x00 };
 
         public Cipher() { }
         /// <summary>
@@ -38,7 +38,7 @@ namespace GarleraProg
             byte[] dane = System.Text.Encoding.Unicode.GetBytes(tekst);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Szyfrowanie streama na podstawie klucza i wektora inicjującego
             byte[] szyfrogram = EncryptBytes(dane, pdb.GetBytes(32), pdb.GetBytes(16));
@@ -50,7 +50,7 @@ namespace GarleraProg
         public static byte[] EncryptBytesWithPassword(byte[] dane, string haslo)
         {
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Szyfrowanie streama na podstawie klucza i wektora inicjującego
             return EncryptBytes(dane, pdb.GetBytes(32), pdb.GetBytes(16));
@@ -63,7 +63,7 @@ namespace GarleraProg
             using System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Szyfrowanie , klucz i wektor inicjalizujący
             System.Security.Cryptography.Rijndael algorytm = System.Security.Cryptography.Rijndael.Create();
@@ -113,7 +113,7 @@ namespace GarleraProg
             byte[] dane = Convert.FromBase64String(szyfrogram);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Deszyfrowanie streama na podstawie klucza i wektora inicjującego
             byte[] jawne = DecryptBytes(dane, pdb.GetBytes(32), pdb.GetBytes(16));
@@ -125,7 +125,7 @@ namespace GarleraProg
         public static byte[] DecryptBytesWithPassword(byte[] dane, string haslo)
         {
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Deszyfrowanie streama na podstawie klucza i wektora inicjującego
             return DecryptBytes(dane, pdb.GetBytes(32), pdb.GetBytes(16));
@@ -138,7 +138,7 @@ namespace GarleraProg
             using System.IO.FileStream wyjscie = new System.IO.FileStream(plikWyjsciowy, System.IO.FileMode.Create, System.IO.FileAccess.Write);
 
             //Wyznaczanie klucza i wektora inicjującego na podstawie hasła
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
 
             //Deszyfrowanie, klucz i wektor inicjalizujący
             System.Security.Cryptography.Rijndael algorytm = System.Security.Cryptography.Rijndael.Create();
@@ -162,7 +162,7 @@ namespace GarleraProg
         {
             using System.IO.FileStream wejscie = new System.IO.FileStream(plikWejsciowy, System.IO.FileMode.Open, System.IO.FileAccess.Read);
             MemoryStream wynik = new MemoryStream();
-            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, SaltPlaceholder);
+            System.Security.Cryptography.PasswordDeriveBytes pdb = new System.Security.Cryptography.PasswordDeriveBytes(haslo, Salt);
             System.Security.Cryptography.Rijndael algorytm = System.Security.Cryptography.Rijndael.Create();
             algorytm.Key = pdb.GetBytes(32);
             algorytm.IV = pdb.GetBytes(16);
