@@ -300,20 +300,20 @@ namespace FT232
             // below does not run.
             ConfigDevice.serials_tab = new string[ConfigDevice.number_devices];
 
-            IntPtr Opis_urzadzenia = System.Runtime.InteropServices.Marshal.AllocHGlobal(64);
+            IntPtr Numer_seryjny = System.Runtime.InteropServices.Marshal.AllocHGlobal(64);
             for (uint i = 0; i < number; i++)
             {
 
                 // The index is passed through the pointer-sized first argument, as
                 // FT_LIST_BY_INDEX expects; the 64-byte buffer receives the serial number string
                 // for that index.
-                FTstatus = FT_ListDevices((IntPtr)i, Opis_urzadzenia, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
+                FTstatus = FT_ListDevices((IntPtr)i, Numer_seryjny, FT_LIST_BY_INDEX | FT_OPEN_BY_SERIAL_NUMBER);
                 // On a failed call the buffer holds nothing valid, so that serial stays null.
                 if (FTstatus == DRIVERs_ERROR_CODE.FT_OK)
-                    ConfigDevice.serials_tab[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Opis_urzadzenia);
+                    ConfigDevice.serials_tab[i] = System.Runtime.InteropServices.Marshal.PtrToStringAnsi(Numer_seryjny);
 
             }
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(Opis_urzadzenia);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(Numer_seryjny);
 
         }
 
